@@ -13,6 +13,8 @@ using UnityEngine.Rendering;
 using Grip = Il2CppSLZ.Marrow.Grip;
 using Object = UnityEngine.Object;
 
+[assembly: MelonInfo(typeof(MortierManif.Main), "MortierManif", "1.0.0", "MortierManif")]
+
 namespace MortierManif
 {
     public class Main : MelonMod
