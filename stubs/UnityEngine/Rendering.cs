@@ -58,7 +58,7 @@ namespace UnityEngine
         // The shaders this project's build holds, each with its colour properties.
         private static readonly Dictionary<string, string[]> Builtin = new Dictionary<string, string[]>
         {
-            { "Standard", new[] { "_Color" } }, { "Unlit/Color", new[] { "_Color" } }, { "Sprites/Default", new[] { "_Color" } }
+            { "Unlit/Color", new[] { "_Color" } }, { "Sprites/Default", new[] { "_Color" } }
         };
         private static readonly Dictionary<string, Shader> Loaded = new Dictionary<string, Shader>();
         internal string[] properties;
