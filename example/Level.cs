@@ -4,13 +4,13 @@ using BoneLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
+using MelonLoader;
 using UnityEngine;
 
 public sealed class Level
 {
     private static bool _posesMade;
     public readonly Hand RightHand;
-    public readonly BaseController RightController;
     public readonly Transform Head;
     public readonly Grip PropGrip, MortarGrip;
     public readonly GameObject Crate, Mortar;
@@ -35,7 +35,7 @@ public sealed class Level
         Player.LeftHand = Node("Hand (left)", body, new Vector3(-0.25f, 0.2f, 0.3f)).AddComponent<Hand>();
         Player.RightHand = RightHand = Node("Hand (right)", body, new Vector3(0.25f, 0.2f, 0.3f)).AddComponent<Hand>();
         Player.LeftController = Node("Controller (left)", rig, Vector3.zero).AddComponent<BaseController>();
-        Player.RightController = RightController = Node("Controller (right)", rig, Vector3.zero).AddComponent<BaseController>();
+        Player.RightController = Node("Controller (right)", rig, Vector3.zero).AddComponent<BaseController>();
 
         GameObject prop = Box("Flashlight", null, new Vector3(-1f, 0.9f, -1f), new Vector3(0.05f, 0.05f, 0.25f));
         prop.AddComponent<Rigidbody>();
@@ -53,6 +53,19 @@ public sealed class Level
         Node("TubeBase", Mortar, new Vector3(0f, 0.1f, 0f));
         Node("FuseTip", Mortar, new Vector3(0.12f, 0.15f, 0f));
         MortarGrip = GripOn(Box("Grip", Mortar, new Vector3(0f, 0.4f, 0f), new Vector3(0.35f, 0.5f, 0.35f)), false);
+    }
+
+    // The player grabs what each hand is given, presses both triggers for one frame and lets go.
+    public static void Light(GameObject right, GameObject left = null)
+    {
+        Player.RightHand.m_CurrentAttachedGO = right;
+        Player.LeftHand.m_CurrentAttachedGO = left;
+        Player.RightController.SetPrimaryButton(true);
+        Player.LeftController.SetPrimaryButton(true);
+        Loader.RunFrame(1f / 60f);
+        Player.RightController.SetPrimaryButton(false);
+        Player.LeftController.SetPrimaryButton(false);
+        Player.RightHand.m_CurrentAttachedGO = Player.LeftHand.m_CurrentAttachedGO = null;
     }
 
     public static GameObject Node(string name, GameObject parent, Vector3 localPosition)

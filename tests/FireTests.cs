@@ -11,7 +11,7 @@ public class FireTests : SceneTest
     public void The_trigger_lights_a_held_mortar()
     {
         Level level = new Level();
-        Game.Light(level.Mortar);
+        Level.Light(level.Mortar);
         Light flame = Assert.Single(Game.Named("MortierManif_FuseLight")).GetComponent<Light>();
         Assert.Equal("FuseTip", flame.transform.parent.name);
         AudioSource hiss = Assert.Single(Game.Named("MortierManif_Son_meche")).GetComponent<AudioSource>();
@@ -24,10 +24,10 @@ public class FireTests : SceneTest
     public void The_trigger_is_ignored_for_a_mortar_not_held_or_already_lit()
     {
         Level level = new Level();
-        Game.Light(level.PropGrip.gameObject);
+        Level.Light(level.PropGrip.gameObject);
         Assert.Empty(Game.Named("MortierManif_FuseLight"));
-        Game.Light(level.Mortar);
-        Game.Light(level.Mortar);
+        Level.Light(level.Mortar);
+        Level.Light(level.Mortar);
         Assert.Single(Game.Named("MortierManif_FuseLight"));
     }
 
@@ -36,7 +36,7 @@ public class FireTests : SceneTest
     {
         Level level = new Level();
         level.Mortar.transform.rotation = Quaternion.Euler(0f, 0f, -20f);
-        Game.Light(level.Mortar);
+        Level.Light(level.Mortar);
         GameObject shell = Game.RunUntilFirst("MortierManif_ObusVol", 4.2f);
         Vector3 recoil = level.Mortar.GetComponent<Rigidbody>().velocity;
         Assert.True(recoil.x < 0f && recoil.y < 0f);
@@ -69,7 +69,7 @@ public class FireTests : SceneTest
         Level level = new Level();
         Game.Ceiling(2f);
         level.Head.position = new Vector3(0f, 1.7f, 100f);
-        Game.Light(level.Mortar);
+        Level.Light(level.Mortar);
         GameObject boom = Game.RunUntilFirst("MortierManif_Son_explosion", 4.5f);
         Vector3 at = boom.transform.position;
         Assert.Equal(2f, at.y, 2);
@@ -95,7 +95,7 @@ public class FireTests : SceneTest
         Level level = new Level();
         Game.Ceiling(3f);
         Level.Box("Cap", level.Mortar, new Vector3(0f, 1.5f, 0f), new Vector3(0.4f, 0.1f, 0.4f));
-        Game.Light(level.Mortar);
+        Level.Light(level.Mortar);
         Assert.Equal(3f, Game.RunUntilFirst("MortierManif_Son_explosion", 4.5f).transform.position.y, 2);
     }
 
@@ -109,7 +109,7 @@ public class FireTests : SceneTest
         GameObject twice = Level.Box("Crate B", null, new Vector3(-2f, 2f, 0f), Vector3.one * 0.5f);
         twice.AddComponent<Rigidbody>();
         Level.Box("Lid", twice, Vector3.zero, Vector3.one * 0.5f);
-        Game.Light(level.Mortar);
+        Level.Light(level.Mortar);
         Game.RunUntilFirst("MortierManif_Son_explosion", 4.5f);
         float speed = single.GetComponent<Rigidbody>().velocity.magnitude;
         Assert.True(speed > 0f);

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using BoneLib;
 using MelonLoader;
 using UnityEngine;
 using Xunit;
@@ -77,19 +76,6 @@ public static class Game
     public static List<GameObject> Named(string name)
     {
         return Object.FindObjectsOfType(typeof(GameObject)).Cast<GameObject>().Where(g => g.name == name).ToList();
-    }
-
-    // The player grabs what each hand is given, presses both triggers for one frame and lets go.
-    public static void Light(GameObject right, GameObject left = null)
-    {
-        Player.RightHand.m_CurrentAttachedGO = right;
-        Player.LeftHand.m_CurrentAttachedGO = left;
-        Player.RightController.SetPrimaryButton(true);
-        Player.LeftController.SetPrimaryButton(true);
-        Run(Dt);
-        Player.RightController.SetPrimaryButton(false);
-        Player.LeftController.SetPrimaryButton(false);
-        Player.RightHand.m_CurrentAttachedGO = Player.LeftHand.m_CurrentAttachedGO = null;
     }
 
     public static GameObject Ceiling(float height)

@@ -12,7 +12,7 @@ public class LifeTests : SceneTest
     {
         Level level = new Level();
         GameObject plain = Level.Box("MortierManif (no pool)", null, new Vector3(-3f, 0f, 2f), new Vector3(0.3f, 0.8f, 0.3f));
-        Game.Light(level.Mortar, plain);
+        Level.Light(level.Mortar, plain);
         Game.Run(4f + 14f + 0.5f);
         Assert.Empty(Game.Named("MortierManif_FuseLight"));
         Assert.Empty(Game.Named("MortierManif_Son_meche"));
@@ -28,7 +28,7 @@ public class LifeTests : SceneTest
     {
         Level level = new Level();
         Game.Ceiling(2f);
-        Game.Light(level.Mortar);
+        Level.Light(level.Mortar);
         Vector3 at = Game.RunUntilFirst("MortierManif_Son_explosion", 4.5f).transform.position;
         GameObject[] sparks = Game.Named("MortierManif_Spark").ToArray();
         Vector3[] from = sparks.Select(s => s.transform.position).ToArray();
@@ -51,7 +51,7 @@ public class LifeTests : SceneTest
         Game.Ceiling(2f);
         GameObject[] mortars = Enumerable.Range(0, 12)
             .Select(i => Level.Box("MortierManif " + i, null, new Vector3(i * 2f - 11f, 0f, 5f), new Vector3(0.3f, 0.8f, 0.3f))).ToArray();
-        for (int i = 0; i < 12; i += 2) Game.Light(mortars[i], mortars[i + 1]);
+        for (int i = 0; i < 12; i += 2) Level.Light(mortars[i], mortars[i + 1]);
         int most = 0;
         Game.Run(6f, () => most = System.Math.Max(most, Game.Named("MortierManif_Spark").Count));
         Assert.Equal(2000, most);
@@ -62,7 +62,7 @@ public class LifeTests : SceneTest
     {
         Level level = new Level();
         Game.Ceiling(2f);
-        Game.Light(level.Mortar);
+        Level.Light(level.Mortar);
         Game.RunUntilFirst("MortierManif_Son_explosion", 4.5f);
         Dispose();
         Game.Run(1f);

@@ -23,12 +23,11 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        internal readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { block.CopyFrom(properties); }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public class MeshRenderer : Renderer { }
@@ -46,11 +45,6 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         public void Clear() { _colors.Clear(); }
         public void SetColor(string name, Color value) { _colors[name] = value; }
-        internal void CopyFrom(MaterialPropertyBlock other)
-        {
-            _colors.Clear();
-            foreach (KeyValuePair<string, Color> kv in other._colors) _colors[kv.Key] = kv.Value;
-        }
     }
 
     public class Shader : Object
