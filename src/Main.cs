@@ -442,7 +442,8 @@ namespace MortierManif
 
         /// <summary>
         /// Mortars whose root was destroyed or deactivated are collected first and removed after
-        /// the loop, since a Dictionary cannot be modified while being enumerated.
+        /// the loop, since a Dictionary cannot be modified while being enumerated; their fuse light
+        /// and looping fuse sound are destroyed so a pooled mortar does not bring them back.
         /// </summary>
         private void UpdateMortars(float dt)
         {
@@ -450,7 +451,12 @@ namespace MortierManif
             foreach (KeyValuePair<int, Mortar> kv in _mortars)
             {
                 Mortar m = kv.Value;
-                if (m.Root == null || !m.Root.gameObject.activeInHierarchy) { _dead.Add(kv.Key); continue; }
+                if (m.Root == null || !m.Root.gameObject.activeInHierarchy)
+                {
+                    if (m.FuseLight != null) Object.Destroy(m.FuseLight.gameObject);
+                    if (m.FuseAudio != null) Object.Destroy(m.FuseAudio.gameObject);
+                    _dead.Add(kv.Key); continue;
+                }
                 switch (m.Phase)
                 {
                     case MPhase.Fuse:
@@ -926,12 +932,12 @@ namespace MortierManif
 
         private void SpawnFireball(Vector3 pos, float maxSize, float life, int col)
         {
+            int before = _sparks.Count;
             // always a burst, never a torch
             SpawnSpark(pos, Vector3.zero, col, maxSize, life, 0f, 0f, false, 0f);
-            // SpawnSpark can refuse (spark cap reached or no material), so the last spark in the
-            // list is then an older one and gets the Grow value instead; the Count check only
-            // prevents indexing an empty list.
-            if (_sparks.Count > 0)
+            // SpawnSpark can refuse (spark cap reached or no material); only a spark it added gets
+            // the Grow value.
+            if (_sparks.Count > before)
             {
                 Spark f = _sparks[_sparks.Count - 1];
                 f.Grow = maxSize;

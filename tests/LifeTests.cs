@@ -24,6 +24,19 @@ public class LifeTests : SceneTest
     }
 
     [Fact]
+    public void A_mortar_despawned_while_its_fuse_burns_comes_back_from_its_pool_without_the_fuse()
+    {
+        Level level = new Level();
+        Level.Light(level.Mortar);
+        Game.Run(1f);
+        level.Mortar.GetComponent<Poolee>().Despawn();
+        Game.Run(0.5f);
+        level.Mortar.SetActive(true);
+        Assert.Empty(Game.Named("MortierManif_FuseLight"));
+        Assert.Empty(Game.Named("MortierManif_Son_meche"));
+    }
+
+    [Fact]
     public void Sparks_puffs_and_flashes_move_grow_fade_and_are_destroyed()
     {
         Level level = new Level();
