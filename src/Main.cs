@@ -410,7 +410,7 @@ namespace MortierManif
             if (m.FxFuse != null) m.FxFuse.gameObject.SetActive(true);
 
             // La mèche est une FLAMME : on l'éclaire (orange), pas les étincelles
-            GameObject lgo = new GameObject("MortierManif_FuseLight");
+            GameObject lgo = new GameObject(Tag + "_FuseLight");
             lgo.transform.SetParent(FuseTransform(m), false);
             m.FuseLight = lgo.AddComponent<Light>();
             m.FuseLight.type = LightType.Point;
@@ -796,7 +796,7 @@ namespace MortierManif
                 _puffMat.hideFlags = HideFlags.DontUnloadUnusedAsset;
             }
             if (_mpb == null) _mpb = new MaterialPropertyBlock();
-            GameObject go = new GameObject("MortierManif_Puff");
+            GameObject go = new GameObject(Tag + "_Puff");
             go.transform.position = pos;
             go.transform.rotation = UnityEngine.Random.rotation;
 
@@ -978,7 +978,7 @@ namespace MortierManif
 
         private void AddFlash(Vector3 pos, Color c, float intensity, float dur, float range)
         {
-            GameObject go = new GameObject("MortierManif_Flash");
+            GameObject go = new GameObject(Tag + "_Flash");
             go.transform.position = pos;
             Light l = go.AddComponent<Light>();
             l.type = LightType.Point;
@@ -1165,7 +1165,7 @@ namespace MortierManif
                 // The sample count handed to AudioClip.Create is per channel, so the interleaved
                 // total n is divided by channels; 2 s of stereo at 44100 Hz gives n = 176400 and a
                 // length of 88200.
-                AudioClip clip = AudioClip.Create("MortierManif_" + name, n / channels, channels, rate, false);
+                AudioClip clip = AudioClip.Create(Tag + "_" + name, n / channels, channels, rate, false);
                 Il2CppStructArray<float> arr = new Il2CppStructArray<float>(f);
                 clip.SetData(arr, 0);
                 // ne jamais décharger ces clips : garde explicite contre le GC Il2Cpp
@@ -1178,7 +1178,7 @@ namespace MortierManif
             {
                 AudioClip clip;
                 if (!Clips.TryGetValue(name, out clip) || clip == null) return null;
-                GameObject go = new GameObject("MortierManif_Son_" + name);
+                GameObject go = new GameObject(Tag + "_Son_" + name);
                 // With a parent the source follows it (the fuse sound stays on the fuse tip) and
                 // pos is ignored.
                 if (parent != null) go.transform.SetParent(parent, false);
