@@ -95,14 +95,14 @@ namespace MortierManif
         private class Puff
         {
             public GameObject Go;
-            public Renderer[] R;
+            public Renderer[] Renderers;
             public Vector3 Vel;
             public float Age, Life, Size0, Size1;
             public bool Fire;
             public Color Smoke;
         }
         private class Ember { public float T; public Vector3 Center; public float Radius; }
-        private class Flash { public Light L; public float T, Dur, Intensity; }
+        private class Flash { public Light Light; public float T, Dur, Intensity; }
 
         private readonly List<Pop> _pops = new List<Pop>();
 
@@ -711,8 +711,8 @@ namespace MortierManif
             // The sound is delayed by the distance to the head divided by 343 m/s, the speed of
             // sound, so a burst 100 m away is heard about 0.29 s after the flash; with no head the
             // delay is zero.
-            float dist = Player.Head != null ? Vector3.Distance(Player.Head.position, pos) / 343f : 0f;
-            Sfx.Play("explosion", pos, 1f, 400f, false, null, UnityEngine.Random.Range(0.85f, 1.1f), dist);
+            float delay = Player.Head != null ? Vector3.Distance(Player.Head.position, pos) / 343f : 0f;
+            Sfx.Play("explosion", pos, 1f, 400f, false, null, UnityEngine.Random.Range(0.85f, 1.1f), delay);
             SpawnFireball(pos, ground ? 1f : 1.6f, 0.15f, 5);
             AddFlash(pos, Color.white, ground ? 25f : 45f, 0.2f, ground ? 25f : 60f);
             AddFlash(pos, new Color(0.3f, 0.45f, 1f), ground ? 18f : 30f, 1.8f, ground ? 35f : 80f);
@@ -817,7 +817,7 @@ namespace MortierManif
             }
             go.transform.localScale = Vector3.one * size0;
 
-            Puff p = new Puff { Go = go, R = rs, Vel = vel, Life = life, Size0 = size0, Size1 = size1, Fire = fire, Smoke = smoke };
+            Puff p = new Puff { Go = go, Renderers = rs, Vel = vel, Life = life, Size0 = size0, Size1 = size1, Fire = fire, Smoke = smoke };
             _puffs.Add(p);
             ApplyPuffColor(p, 0f);
         }
@@ -847,8 +847,8 @@ namespace MortierManif
             _mpb.Clear();
             _mpb.SetColor("_BaseColor", c);
             _mpb.SetColor("_Color", c);
-            for (int i = 0; i < p.R.Length; i++)
-                if (p.R[i] != null) p.R[i].SetPropertyBlock(_mpb);
+            for (int i = 0; i < p.Renderers.Length; i++)
+                if (p.Renderers[i] != null) p.Renderers[i].SetPropertyBlock(_mpb);
         }
 
         private void UpdatePuffs(float dt)
@@ -923,8 +923,8 @@ namespace MortierManif
                 if (p.Sound)
                 {
                     // écho lointain du feu d'artifice (file d'attente à 343 m/s)
-                    float dist = Player.Head != null ? Vector3.Distance(Player.Head.position, p.Pos) / 343f : 0f;
-                    Sfx.Play("crepitement", p.Pos, 0.9f, 300f, false, null, UnityEngine.Random.Range(0.9f, 1.1f), dist);
+                    float delay = Player.Head != null ? Vector3.Distance(Player.Head.position, p.Pos) / 343f : 0f;
+                    Sfx.Play("crepitement", p.Pos, 0.9f, 300f, false, null, UnityEngine.Random.Range(0.9f, 1.1f), delay);
                 }
                 _pops.RemoveAt(i);
             }
@@ -985,7 +985,7 @@ namespace MortierManif
             l.color = c;
             l.range = range;
             l.intensity = intensity;
-            _flashes.Add(new Flash { L = l, T = 0f, Dur = dur, Intensity = intensity });
+            _flashes.Add(new Flash { Light = l, T = 0f, Dur = dur, Intensity = intensity });
         }
 
         private void UpdateFlashes(float dt)
@@ -993,17 +993,17 @@ namespace MortierManif
             for (int i = _flashes.Count - 1; i >= 0; i--)
             {
                 Flash f = _flashes[i];
-                if (f.L == null) { _flashes.RemoveAt(i); continue; }
+                if (f.Light == null) { _flashes.RemoveAt(i); continue; }
                 f.T += dt;
                 // Intensity falls with the square of remaining time; halfway through the duration
                 // it is at 25%.
                 float k = 1f - f.T / f.Dur;
                 if (k <= 0f)
                 {
-                    Object.Destroy(f.L.gameObject);
+                    Object.Destroy(f.Light.gameObject);
                     _flashes.RemoveAt(i);
                 }
-                else f.L.intensity = f.Intensity * k * k;
+                else f.Light.intensity = f.Intensity * k * k;
             }
         }
 
