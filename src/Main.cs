@@ -180,7 +180,7 @@ namespace MortierManif
 
         private void FixMortarGrips()
         {
-            Il2CppReferenceArray<UnityEngine.Object> all = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<Grip>());
+            Il2CppReferenceArray<Object> all = Object.FindObjectsOfType(Il2CppType.Of<Grip>());
             if (all == null) return;
             for (int i = 0; i < all.Length; i++)
             {
@@ -324,7 +324,7 @@ namespace MortierManif
             // The pose search is cached until scene unload; an exact name match wins over the
             // first name merely containing Cylinder.
             if (_cylinderPose != null) return _cylinderPose;
-            Il2CppReferenceArray<UnityEngine.Object> all = Resources.FindObjectsOfTypeAll(Il2CppType.Of<HandPose>());
+            Il2CppReferenceArray<Object> all = Resources.FindObjectsOfTypeAll(Il2CppType.Of<HandPose>());
             HandPose fallback = null;
             for (int i = 0; i < all.Length; i++)
             {
@@ -937,11 +937,7 @@ namespace MortierManif
             SpawnSpark(pos, Vector3.zero, col, maxSize, life, 0f, 0f, false, 0f);
             // SpawnSpark can refuse (spark cap reached or no material); only a spark it added gets
             // the Grow value.
-            if (_sparks.Count > before)
-            {
-                Spark f = _sparks[_sparks.Count - 1];
-                f.Grow = maxSize;
-            }
+            if (_sparks.Count > before) _sparks[_sparks.Count - 1].Grow = maxSize;
         }
 
         private void Blast(Vector3 pos, float mult)
@@ -970,7 +966,7 @@ namespace MortierManif
 
         private static void SpawnTemplate(Transform tpl, Vector3 pos, Quaternion rot, float life)
         {
-            GameObject go = UnityEngine.Object.Instantiate<GameObject>(tpl.gameObject, pos, rot);
+            GameObject go = Object.Instantiate(tpl.gameObject, pos, rot);
             go.transform.SetParent(null, true);
             go.SetActive(true);
             Object.Destroy(go, life);
@@ -1035,8 +1031,7 @@ namespace MortierManif
                 tr.shadowCastingMode = ShadowCastingMode.Off;
                 tr.receiveShadows = false;
             }
-            Spark s = new Spark { Go = go, Vel = vel, Life = life, Max = life, Size = size, Drag = drag, Gravity = gravity, Flicker = flicker };
-            _sparks.Add(s);
+            _sparks.Add(new Spark { Go = go, Vel = vel, Life = life, Max = life, Size = size, Drag = drag, Gravity = gravity, Flicker = flicker });
         }
 
         private void UpdateSparks(float dt)
@@ -1166,8 +1161,7 @@ namespace MortierManif
                 // total n is divided by channels; 2 s of stereo at 44100 Hz gives n = 176400 and a
                 // length of 88200.
                 AudioClip clip = AudioClip.Create(Tag + "_" + name, n / channels, channels, rate, false);
-                Il2CppStructArray<float> arr = new Il2CppStructArray<float>(f);
-                clip.SetData(arr, 0);
+                clip.SetData(new Il2CppStructArray<float>(f), 0);
                 // ne jamais décharger ces clips : garde explicite contre le GC Il2Cpp
                 clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 return clip;
